@@ -16,8 +16,8 @@ namespace CrackUVLight
     internal static class StoreIconRenderer
     {
         /// <summary>
-        /// The model and all culling masks use this layer; 0x80000000 is bit 31, so the camera and
-        /// lights see only objects on layer 31.
+        /// The model and all culling masks use this layer, so the camera and lights see only
+        /// objects on it.
         /// </summary>
         private const int IconLayer = 31;
         private const int Size = 512;
@@ -66,7 +66,7 @@ namespace CrackUVLight
                 // Opaque green is the sentinel that the loop below keys out, so model pixels close
                 // to this green are removed too.
                 camera.backgroundColor = new Color(0f, 1f, 0f, 1f);
-                camera.cullingMask = unchecked((int)0x80000000);
+                camera.cullingMask = 1 << IconLayer;
                 camera.nearClipPlane = 0.01f;
                 camera.farClipPlane = 100f;
                 camera.allowHDR = false;
@@ -174,7 +174,7 @@ namespace CrackUVLight
             light.intensity = intensity;
             light.shadows = LightShadows.None;
             light.renderMode = LightRenderMode.ForcePixel;
-            light.cullingMask = unchecked((int)0x80000000);
+            light.cullingMask = 1 << IconLayer;
             return go;
         }
 
