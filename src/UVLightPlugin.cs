@@ -30,10 +30,10 @@ namespace CrackUVLight
         private const string SpecialtyCatalog = "Shop_Catalog_Tier4";
         private const string UVPrefabName = "PF_Item_UVLight";
 
+        internal static UVLightPlugin Instance;
         /// <summary>
         /// Log stays null until Awake runs, so every use goes through a null-conditional call.
         /// </summary>
-        internal static UVLightPlugin Instance;
         internal static ManualLogSource Log;
         private static ConfigEntry<int> _price;
         private static ConfigEntry<int> _maxPurchases;
